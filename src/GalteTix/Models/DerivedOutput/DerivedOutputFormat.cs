@@ -1,0 +1,11 @@
+namespace GalteTix.Models.DerivedOutput
+{
+    /// <summary>
+    /// Formats of a derived output
+    /// </summary>
+    public enum DerivedOutputFormat
+    {
+        STEP,
+        THUMBNAIL,
+    }
+}
