@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.IO;
 using System.Security.Cryptography;
-using CADDesignIntegrationApiClient;
+using static GalteTix.Controllers.Space.CADDesignIntegrationApiClient;
 using GalteTix.Models;
 using GalteTix.Models.DerivedOutput;
 using Newtonsoft.Json;

@@ -90,7 +90,7 @@ namespace GalteTix.Controllers {
             return response;
         }
 
-        protected virtual bool DownloadFile(RestRequest request, string outputFilePath, string logPurpose)
+        protected virtual bool DownloadFile(RestRequest request, string outputFilePath, string description)
         {
             if (!BeforeExecutingRequest(request))
                 return false;
@@ -109,7 +109,7 @@ namespace GalteTix.Controllers {
                     request.Timeout = int.MaxValue;
                     request.ReadWriteTimeout = int.MaxValue;
                     HttpApiClient.DownloadData(request, true);
-                    LogQuery(request, null, logPurpose);
+                    LogQuery(request, null, description);
                 }
             }
             catch
@@ -123,10 +123,10 @@ namespace GalteTix.Controllers {
             return true;
         }
 
-        protected virtual T ExecuteRequest<T>(RestRequest request, string logPurpose, bool authenticated = true)
+        protected virtual T ExecuteRequest<T>(RestRequest request, string description, bool requireAuthentication = true)
         {
             ErrorMessage = string.Empty;
-            var response = ExecuteRequestRaw(request, logPurpose, authenticated);
+            var response = ExecuteRequestRaw(request, description, requireAuthentication);
             if (response is null || !response.IsSuccessful || !response.ContentType.StartsWith("application/json"))
             {
                 if (response != null)

@@ -336,7 +336,7 @@ namespace GalteTix.Controllers.Space
 
         public bool DeleteXCadFile(CadObjectType cadObjectType, string platformId)
         {
-            RestRequest request = new RestRequest(GetApiUrl($"/resources/v1/modeler/dsxcad/dsxcad:Representation/" + platformId), Method.DELETE);
+            RestRequest request = new RestRequest(GetApiUrl($"/resources/v1/modeler/dsxcad/dsxcad:{cadObjectType}/" + platformId), Method.DELETE);
 
             IRestResponse responseObject = ExecuteRequestRaw(
                 request,
