@@ -108,7 +108,8 @@ namespace GalteTix.Controllers {
                     };
                     request.Timeout = int.MaxValue;
                     request.ReadWriteTimeout = int.MaxValue;
-                    HttpApiClient.DownloadData(request, true);
+                    if (!HttpApiClient.Execute(request).IsSuccessful)
+                        throw new WebException("Download failed: " + request.Resource);
                     LogQuery(request, null, description);
                 }
             }
