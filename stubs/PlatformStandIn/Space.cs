@@ -114,7 +114,7 @@ namespace StandIn
             {
                 HandleDerivedOutput(call, match.Groups["id"].Value, match.Groups["fid"].Value, match.Groups["sync"].Success);
             }
-            else
+            else if (!HandleDocumentsAndLifecycle(call, path))
             {
                 throw new StandInException(404, "Unknown resource " + call.Path);
             }
