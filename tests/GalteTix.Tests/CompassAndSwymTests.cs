@@ -8,42 +8,37 @@ using static GalteTix.Controllers.AbstractWebServiceClient;
 
 namespace GalteTix.Tests
 {
-    [Collection("platform")]
-    public class CompassAndSwymTests
+    public class CompassAndSwymTests : PlatformTest
     {
-        private readonly PlatformFixture fixture;
-
-        public CompassAndSwymTests(PlatformFixture fixture)
+        public CompassAndSwymTests(PlatformFixture fixture) : base(fixture)
         {
-            this.fixture = fixture;
         }
 
         [Fact]
         public void ServiceUrlsAreDiscoveredForTheTenantOnly()
         {
-            var passport = fixture.Passport();
-            var unknown = new PassportApiClient(new PlatformConnectionInfo { PlatformTenant = "R0000", CompassServiceUrl = fixture.Platform.CompassUrl });
+            var unknown = new PassportApiClient(new PlatformConnectionInfo { PlatformTenant = "R0000", CompassServiceUrl = Fixture.Platform.CompassUrl });
 
-            Assert.Equal(fixture.Platform.BaseUrl, passport.GetUrlForService(PlatformService.Passport));
-            Assert.Equal(fixture.Platform.BaseUrl + "/3dspace", passport.GetUrlForService(PlatformService.Space));
-            Assert.Equal(fixture.Platform.BaseUrl + "/3dswym", passport.GetUrlForService(PlatformService.Swym));
+            Assert.Equal(Fixture.Platform.BaseUrl, Passport.GetUrlForService(PlatformService.Passport));
+            Assert.Equal(Fixture.Platform.BaseUrl + "/3dspace", Passport.GetUrlForService(PlatformService.Space));
+            Assert.Equal(Fixture.Platform.BaseUrl + "/3dswym", Passport.GetUrlForService(PlatformService.Swym));
             Assert.Null(unknown.GetUrlForService(PlatformService.Space));
         }
 
         [Fact]
         public void UserPlatformDataHoldsThePlatformAndRoles()
         {
-            var data = fixture.Passport().GetCompassApiClient().GetUserPlatformData(PlatformFixture.Tenant);
+            var data = Passport.GetCompassApiClient().GetUserPlatformData(PlatformFixture.Tenant);
 
             Assert.Equal(PlatformFixture.Tenant, data.Platforms[0].Id);
-            Assert.Equal(fixture.User.Role, data.Roles[0].Id);
+            Assert.Equal(Fixture.User.Role, data.Roles[0].Id);
             Assert.Equal(0, data.Roles[0].Platform);
         }
 
         [Fact]
         public void CompassCsrfTokenIsNewAtEachCall()
         {
-            var compass = fixture.Passport().GetCompassApiClient();
+            var compass = Passport.GetCompassApiClient();
 
             Assert.NotEqual(compass.GetCSRF(), compass.GetCSRF());
         }
@@ -51,16 +46,15 @@ namespace GalteTix.Tests
         [Fact]
         public void SwymGivesTheCurrentUser()
         {
-            Assert.Equal(fixture.User.Login, fixture.Passport().GetSwymUserApiClient().GetCurrentUser().Result.Login);
+            Assert.Equal(Fixture.User.Login, Passport.GetSwymUserApiClient().GetCurrentUser().Result.Login);
         }
 
         [Fact]
         public void CurrentUserPictureIsWrittenAndAnUnknownLoginLeavesNoFile()
         {
-            var swym = fixture.Passport().GetSwymUserApiClient();
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            var picture = Path.Combine(folder, "me.png");
-            var unknown = Path.Combine(folder, "unknown.png");
+            var swym = Passport.GetSwymUserApiClient();
+            var picture = Path.Combine(Folder, "pictures", "me.png");
+            var unknown = Path.Combine(Folder, "pictures", "unknown.png");
 
             Assert.True(swym.DownloadCurrentUserPicture(picture, SwymUserApiClient.PictureSize.mini));
             var bytes = File.ReadAllBytes(picture);
@@ -74,7 +68,7 @@ namespace GalteTix.Tests
         public void EachQueryIsLoggedToTheDayLogFile()
         {
             var url = "http://127.0.0.1/logged/" + Guid.NewGuid();
-            fixture.Passport().GetTransientTokenNotDefinedService(url);
+            Passport.GetTransientTokenNotDefinedService(url);
 
             var day = DateTime.Now.ToString("yyyy-MM-dd");
             var log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),

@@ -9,36 +9,19 @@ using Xunit;
 
 namespace GalteTix.Tests
 {
-    [Collection("platform")]
-    public class DocumentAndLifecycleTests : IDisposable
+    public class DocumentAndLifecycleTests : PlatformTest
     {
-        private readonly PlatformFixture fixture;
-        private readonly PassportApiClient passport;
-        private readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-
-        public DocumentAndLifecycleTests(PlatformFixture fixture)
+        public DocumentAndLifecycleTests(PlatformFixture fixture) : base(fixture)
         {
-            this.fixture = fixture;
-            passport = fixture.Passport();
-            Directory.CreateDirectory(folder);
         }
 
-        public void Dispose() => Directory.Delete(folder, true);
-
-        private string WriteFile(string name, string content)
-        {
-            var path = Path.Combine(folder, name);
-            File.WriteAllText(path, content);
-            return path;
-        }
-
-        private string NewItem(string title) => passport.GetEngineeringApiClient(fixture.SecurityContext)
+        private string NewItem(string title) => Passport.GetEngineeringApiClient(Fixture.SecurityContext)
             .CreateEngineeringItem(new List<EngineeringItemRequest> { new EngineeringItemRequest { Attributes = new EngineeringAttributes { Title = title } } }).Member[0].Id;
 
         [Fact]
         public void DocumentsAreFoundByIdAndByParent()
         {
-            var documents = passport.GetDocumentApiClient(fixture.SecurityContext);
+            var documents = Passport.GetDocumentApiClient(Fixture.SecurityContext);
             var parent = NewItem("Documented");
             var id = documents.StoreAssociateDocument(parent, WriteFile("notes.txt", "notes")).Data[0].Id;
 
@@ -49,7 +32,7 @@ namespace GalteTix.Tests
         [Fact]
         public void FileIsStoredAsNewDocumentNewVersionAndNewRevision()
         {
-            var documents = passport.GetDocumentApiClient(fixture.SecurityContext);
+            var documents = Passport.GetDocumentApiClient(Fixture.SecurityContext);
             var parent = NewItem("Specified");
 
             var created = documents.StoreAssociateDocument(parent, WriteFile("spec.txt", "v1")).Data[0];
@@ -59,30 +42,30 @@ namespace GalteTix.Tests
             var revised = documents.StoreAssociateDocument(parent, WriteFile("spec-3.txt", "v3"), created.Id, true).Data[0];
             Assert.Equal("B", revised.DataElements.Revision);
             Assert.Equal(revised.Id, documents.GetDocumentByParentId(parent).Data.Single().Id);
-            Assert.Null(documents.StoreAssociateDocument(parent, Path.Combine(folder, "missing.txt")));
+            Assert.Null(documents.StoreAssociateDocument(parent, Path.Combine(Folder, "missing.txt")));
         }
 
         [Fact]
         public void ObjectsAreReservedAndUnreservedByBothApis()
         {
-            var lifecycle = passport.GetLifecycleApiClient(fixture.SecurityContext);
-            var other = fixture.Passport(fixture.OtherUser).GetLifecycleApiClient(fixture.SecurityContext);
+            var lifecycle = Passport.GetLifecycleApiClient(Fixture.SecurityContext);
+            var other = Fixture.Passport(Fixture.OtherUser).GetLifecycleApiClient(Fixture.SecurityContext);
             var id = NewItem("Reserved");
 
-            Assert.Equal(fixture.User.Login, lifecycle.Reserve(id).ReservedBy);
+            Assert.Equal(Fixture.User.Login, lifecycle.Reserve(id).ReservedBy);
             Assert.NotNull(other.Reserve(id).Errors);
-            Assert.Equal($"Object {id} is reserved by {fixture.User.Login}", other.ErrorMessage);
+            Assert.Equal($"Object {id} is reserved by {Fixture.User.Login}", other.ErrorMessage);
             Assert.Null(lifecycle.Unreserve(id).ReservedBy);
-            Assert.Equal(fixture.OtherUser.Login, other.ReservePrivate(id).ReservedBy);
+            Assert.Equal(Fixture.OtherUser.Login, other.ReservePrivate(id).ReservedBy);
             Assert.NotNull(lifecycle.ReservePrivate(id).Errors);
-            Assert.Equal($"Object {id} is reserved by {fixture.OtherUser.Login}", lifecycle.ErrorMessage);
+            Assert.Equal($"Object {id} is reserved by {Fixture.OtherUser.Login}", lifecycle.ErrorMessage);
             Assert.Null(other.UnreservePrivate(id).ReservedBy);
         }
 
         [Fact]
         public void MaturityFollowsTheStateGraph()
         {
-            var lifecycle = passport.GetLifecycleApiClient(fixture.SecurityContext);
+            var lifecycle = Passport.GetLifecycleApiClient(Fixture.SecurityContext);
             var id = NewItem("Maturing");
 
             var graph = lifecycle.GetStateGraph(id).Results[0];
@@ -98,7 +81,7 @@ namespace GalteTix.Tests
         [Fact]
         public void VersionsAreRevisedBranchedGraphedAndDuplicated()
         {
-            var lifecycle = passport.GetLifecycleApiClient(fixture.SecurityContext);
+            var lifecycle = Passport.GetLifecycleApiClient(Fixture.SecurityContext);
             var id = NewItem("Versioned");
 
             var revisionB = lifecycle.CreateNewRevision(id);

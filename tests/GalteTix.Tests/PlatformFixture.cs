@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using GalteTix.Controllers;
 using GalteTix.Models;
 using StandIn;
@@ -38,6 +39,35 @@ namespace GalteTix.Tests
         public PassportApiClient Passport(StandInUser user = null) => new PassportApiClient(Connection(user));
 
         public void Dispose() => Platform.Dispose();
+    }
+
+    /// <summary>
+    /// A test of the collection "platform", signed in as the fixture's user, with a temporary folder.
+    /// </summary>
+    [Collection("platform")]
+    public abstract class PlatformTest : IDisposable
+    {
+        protected PlatformTest(PlatformFixture fixture)
+        {
+            Fixture = fixture;
+            Passport = fixture.Passport();
+            Directory.CreateDirectory(Folder);
+        }
+
+        protected PlatformFixture Fixture { get; }
+
+        protected PassportApiClient Passport { get; }
+
+        protected string Folder { get; } = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+
+        protected string WriteFile(string name, string content)
+        {
+            var path = Path.Combine(Folder, name);
+            File.WriteAllText(path, content);
+            return path;
+        }
+
+        public void Dispose() => Directory.Delete(Folder, true);
     }
 
     [CollectionDefinition("platform")]

@@ -11,27 +11,10 @@ using static GalteTix.Controllers.Space.CADDesignIntegrationApiClient;
 
 namespace GalteTix.Tests
 {
-    [Collection("platform")]
-    public class SpaceTests : IDisposable
+    public class SpaceTests : PlatformTest
     {
-        private readonly PlatformFixture fixture;
-        private readonly PassportApiClient passport;
-        private readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-
-        public SpaceTests(PlatformFixture fixture)
+        public SpaceTests(PlatformFixture fixture) : base(fixture)
         {
-            this.fixture = fixture;
-            passport = fixture.Passport();
-            Directory.CreateDirectory(folder);
-        }
-
-        public void Dispose() => Directory.Delete(folder, true);
-
-        private string WriteFile(string name, string content)
-        {
-            var path = Path.Combine(folder, name);
-            File.WriteAllText(path, content);
-            return path;
         }
 
         private static EngineeringItemRequest Item(string title) => new EngineeringItemRequest { Attributes = new EngineeringAttributes { Title = title, Description = "described" } };
@@ -39,7 +22,7 @@ namespace GalteTix.Tests
         [Fact]
         public void SpaceGivesCsrfTokensAndLoginTickets()
         {
-            var engineering = passport.GetEngineeringApiClient(fixture.SecurityContext);
+            var engineering = Passport.GetEngineeringApiClient(Fixture.SecurityContext);
 
             Assert.StartsWith("ENO-", engineering.GetCSRFToken());
             Assert.StartsWith("LTK-", engineering.Get3DSpaceLoginTicket());
@@ -48,19 +31,19 @@ namespace GalteTix.Tests
         [Fact]
         public void PeopleGivesUsersAndThePreferredSecurityContext()
         {
-            var people = passport.GetPeopleAndOrganizationApiClient();
+            var people = Passport.GetPeopleAndOrganizationApiClient();
 
             var current = people.GetCurrentUser();
             Assert.Equal(("John", "Doe", "jdoe@example.com"), (current.Firstname, current.Lastname, current.Email));
-            Assert.Equal(fixture.OtherUser.Collabspace, people.GetUser("asmith", fixture.SecurityContext).Preferredcredentials.Collabspace.Name);
-            Assert.Equal(fixture.SecurityContext, people.GetPreferedSecurityContext());
+            Assert.Equal(Fixture.OtherUser.Collabspace, people.GetUser("asmith", Fixture.SecurityContext).Preferredcredentials.Collabspace.Name);
+            Assert.Equal(Fixture.SecurityContext, people.GetPreferedSecurityContext());
             Assert.Null(people.GetUser("asmith", ""));
         }
 
         [Fact]
         public void EngineeringItemsAreCreatedFoundModifiedAndDeleted()
         {
-            var engineering = passport.GetEngineeringApiClient(fixture.SecurityContext);
+            var engineering = Passport.GetEngineeringApiClient(Fixture.SecurityContext);
             var title = "Bracket " + Guid.NewGuid();
 
             var created = engineering.CreateEngineeringItem(new List<EngineeringItemRequest> { Item(title), Item("Other " + title) });
@@ -80,7 +63,7 @@ namespace GalteTix.Tests
         [Fact]
         public void EngineeringInstancesAreCreatedModifiedAndDetached()
         {
-            var engineering = passport.GetEngineeringApiClient(fixture.SecurityContext);
+            var engineering = Passport.GetEngineeringApiClient(Fixture.SecurityContext);
             var items = engineering.CreateEngineeringItem(new List<EngineeringItemRequest> { Item("Assembly"), Item("Screw") }).Member;
             var screw = new EngineeringReferencedObject { Source = "$3DSpace", Type = "VPMReference", Identifier = items[1].Id };
             var parent = items[0].Id;
@@ -102,7 +85,7 @@ namespace GalteTix.Tests
         [Fact]
         public void CadFileIsStoredUpdatedFoundAndDeleted()
         {
-            var cad = passport.GetCADDesignIntegrationApiClient("VPLMProjectLeader.Company Name.Bike Space");
+            var cad = Passport.GetCADDesignIntegrationApiClient("VPLMProjectLeader.Company Name.Bike Space");
             var title = "Housing" + Guid.NewGuid().ToString("N");
 
             var stored = cad.StoreNewXCadFile(CadObjectType.Part, WriteFile(title + ".SLDPRT", "first"), "a part", "SWX", "SOLIDWORKS");
@@ -116,31 +99,31 @@ namespace GalteTix.Tests
             Assert.Equal(stored.Id, cad.Search(CadObjectType.Part, "Renamed").Member.Last().Id);
             Assert.True(cad.DeleteXCadFile(CadObjectType.Part, stored.Id));
             Assert.Null(cad.GetXCadFileById(CadObjectType.Part, stored.Id));
-            Assert.Null(cad.StoreNewXCadFile(CadObjectType.Part, Path.Combine(folder, "missing.SLDPRT"), "", "SWX", "SOLIDWORKS"));
+            Assert.Null(cad.StoreNewXCadFile(CadObjectType.Part, Path.Combine(Folder, "missing.SLDPRT"), "", "SWX", "SOLIDWORKS"));
         }
 
         [Fact]
         public void CadFileDownloadGivesBackTheStoredBytes()
         {
-            var cad = passport.GetCADDesignIntegrationApiClient(fixture.SecurityContext);
+            var cad = Passport.GetCADDesignIntegrationApiClient(Fixture.SecurityContext);
             var stored = cad.StoreNewXCadFile(CadObjectType.Drawing, WriteFile("plan.SLDDRW", "drawing \u00e9\u0001 bytes"), "", "SWX", "SOLIDWORKS");
-            var output = Path.Combine(folder, "out");
+            var output = Path.Combine(Folder, "out");
 
             var downloaded = cad.DownloadXCadFile(CadObjectType.Drawing, stored.Id, output);
 
             Assert.Equal(Path.Combine(output, "plan.SLDDRW"), downloaded);
-            Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "plan.SLDDRW")), File.ReadAllBytes(downloaded));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Folder, "plan.SLDDRW")), File.ReadAllBytes(downloaded));
             Assert.Null(cad.DownloadXCadFile(CadObjectType.Drawing, "", output));
-            Assert.Null(cad.DownloadXCadFile(CadObjectType.Part, stored.Id, Path.Combine(folder, "refused")));
-            Assert.False(Directory.Exists(Path.Combine(folder, "refused")));
+            Assert.Null(cad.DownloadXCadFile(CadObjectType.Part, stored.Id, Path.Combine(Folder, "refused")));
+            Assert.False(Directory.Exists(Path.Combine(Folder, "refused")));
         }
 
         [Fact]
         public void EngineeringItemIsLinkedAndUnlinkedWithACadFile()
         {
-            var cad = passport.GetCADDesignIntegrationApiClient(fixture.SecurityContext);
+            var cad = Passport.GetCADDesignIntegrationApiClient(Fixture.SecurityContext);
             var part = cad.StoreNewXCadFile(CadObjectType.Part, WriteFile("linked.SLDPRT", "part"), "", "SWX", "SOLIDWORKS");
-            var item = passport.GetEngineeringApiClient(fixture.SecurityContext).CreateEngineeringItem(new List<EngineeringItemRequest> { Item("Linked") }).Member[0];
+            var item = Passport.GetEngineeringApiClient(Fixture.SecurityContext).CreateEngineeringItem(new List<EngineeringItemRequest> { Item("Linked") }).Member[0];
 
             Assert.True(cad.LinkEngineeringItemWithXCadFile(CadObjectType.Part, part.Id, item.Id));
             Assert.Equal(item.Id, cad.GetXCadFileById(CadObjectType.Part, part.Id).Member[0].RelatedData.Members.Single().ReferencedObject.Id);
@@ -152,8 +135,8 @@ namespace GalteTix.Tests
         [Fact]
         public void DerivedOutputIsCreatedSyncedAndItsFileDeleted()
         {
-            var part = passport.GetCADDesignIntegrationApiClient(fixture.SecurityContext).StoreNewXCadFile(CadObjectType.Part, WriteFile("shaft.SLDPRT", "part"), "", "SWX", "SOLIDWORKS");
-            var derivedOutputs = passport.GetDerivedOutputWebServiceClient(fixture.SecurityContext);
+            var part = Passport.GetCADDesignIntegrationApiClient(Fixture.SecurityContext).StoreNewXCadFile(CadObjectType.Part, WriteFile("shaft.SLDPRT", "part"), "", "SWX", "SOLIDWORKS");
+            var derivedOutputs = Passport.GetDerivedOutputWebServiceClient(Fixture.SecurityContext);
 
             var created = derivedOutputs.CreateDerivedOutput(part.Id, CadObjectType.Part, WriteFile("shaft.step", "step 1"), DerivedOutputFormat.STEP).Member[0];
             var file = created.DerivedOutputFiles.Single();
