@@ -320,7 +320,7 @@ namespace GalteTix.Controllers
             var request = new RestRequest(GetApiUrl("/login"), Method.GET);
             request.AddQueryParameter("service", serviceUrl);
             var response = ExecuteRequestRaw(request, "Get service ticket for undefined service", true, false);
-            if (response.StatusCode != HttpStatusCode.Found) // should normally not respond with HTTP OK 200
+            if (response?.StatusCode != HttpStatusCode.Found) // should normally not respond with HTTP OK 200
             {
                 return "";
             }

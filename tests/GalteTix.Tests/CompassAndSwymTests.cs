@@ -54,10 +54,14 @@ namespace GalteTix.Tests
         {
             var swym = Passport.GetSwymUserApiClient();
             var picture = Path.Combine(Folder, "pictures", "me.png");
+            var alone = Path.Combine(Folder, "pictures", "mini.png");
             var unknown = Path.Combine(Folder, "pictures", "unknown.png");
 
+            Assert.True(swym.DownloadCurrentUserPicture(picture));
             Assert.True(swym.DownloadCurrentUserPicture(picture, SwymUserApiClient.PictureSize.mini));
+            Assert.True(swym.DownloadUserPicture(Fixture.User.Login, alone, SwymUserApiClient.PictureSize.mini));
             var bytes = File.ReadAllBytes(picture);
+            Assert.Equal(File.ReadAllBytes(alone), bytes);
             Assert.Equal(new byte[] { 137, 80, 78, 71 }, new[] { bytes[0], bytes[1], bytes[2], bytes[3] });
             Assert.Equal(32, bytes[19]);
             Assert.False(swym.DownloadUserPicture("nobody", unknown));

@@ -59,6 +59,7 @@ namespace GalteTix.Tests
 
             Assert.Null(passport.GetTransientToken());
             Assert.Null(passport.GetEngineeringApiClient(fixture.SecurityContext));
+            Assert.Equal("", passport.GetServiceTicketNotDefinedService("http://127.0.0.1/app"));
         }
 
         [Fact]

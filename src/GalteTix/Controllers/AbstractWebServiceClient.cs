@@ -99,7 +99,7 @@ namespace GalteTix.Controllers {
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(outputFilePath));
 
-                using (var writer = File.OpenWrite(outputFilePath))
+                using (var writer = File.Create(outputFilePath))
                 {
                     request.ResponseWriter = responseStream =>
                     {
