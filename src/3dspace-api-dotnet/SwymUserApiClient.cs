@@ -97,7 +97,7 @@ namespace GalteTix.Controllers.Swym
         /// <param name="pictureSize">Picture size: the smallest of the three sizes being umini, mini, or normal, the largest.</param>
         public bool DownloadUserPicture(string userLogin, string outputFilePath, PictureSize pictureSize = PictureSize.normal)
         {
-            var request = new RestRequest(GetApiUrl($"/api/user/getpicture/format/{pictureSize}/login/{userLogin}"));
+            var request = new RestRequest(GetApiUrl("/api/user/getpicture/format/{pictureSize}/login/{userLogin}"));
             // We can't rely on automatic Accept MIME type, finally the question of formulating the query can be complicated! Auth 401 access denied occurred without
             request.AddHeader("Accept", "image/png");
             request.AddUrlSegment("pictureSize", pictureSize.ToString())

@@ -280,7 +280,7 @@ namespace GalteTix.Controllers {
 
         private bool InitAuthenticatedRestClient()
         {
-            if (reAuthDate < DateTime.UtcNow.AddMinutes(-5))
+            if (reAuthDate < DateTime.UtcNow.AddMinutes(5))
             {
                 httpClient = null;
             }
@@ -334,7 +334,7 @@ namespace GalteTix.Controllers {
 
             var authenticateRequest = new RestRequest(GetUrlForService(PlatformService.Passport) + "/login", Method.POST);
             authenticateRequest.AddQueryParameter("service", serviceUrl);
-            authenticateRequest.AddHeader("Content-Types", "application/x-www-form-urlencoded;charset=UTF-8");
+            authenticateRequest.AddHeader("Content-Type", "application/x-www-form-urlencoded;charset=UTF-8");
             var ticket = GetLoginTicket();
             if (string.IsNullOrEmpty(ticket))
             {

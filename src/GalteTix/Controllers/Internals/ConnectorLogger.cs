@@ -20,7 +20,12 @@ namespace GalteTix.Controllers.Internals
         /// <summary>
         /// Cached logger
         /// </summary>
-        private static Logger _logger;
+        private static volatile Logger _logger;
+
+        /// <summary>
+        /// Lock taken while the logger is configured
+        /// </summary>
+        private static readonly object LoggerLock = new object();
 
         /// <summary>
         /// Get current logger instance and initialize it from configuration settings.
@@ -30,8 +35,13 @@ namespace GalteTix.Controllers.Internals
         {
             if (_logger != null) return _logger;
 
-            ConfigureLogger();
-            _logger = LogManager.GetLogger(LoggerName);
+            lock (LoggerLock)
+            {
+                if (_logger != null) return _logger;
+
+                ConfigureLogger();
+                _logger = LogManager.GetLogger(LoggerName);
+            }
 
             return _logger;
         }

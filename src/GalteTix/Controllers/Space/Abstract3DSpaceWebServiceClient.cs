@@ -231,7 +231,7 @@ namespace GalteTix.Controllers.Space
                 csrfToken = null;
             }
 
-            return true;
+            return false;
         }
 
         #endregion

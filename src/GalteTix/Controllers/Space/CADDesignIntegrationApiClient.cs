@@ -140,7 +140,7 @@ namespace GalteTix.Controllers.Space
             { 
                 CadDesignIntegrationApiResult apiResult = GetXCadFileById(cadObjectType, idToUpdate);
 
-                if (apiResult == null || string.IsNullOrEmpty(apiResult.Member?[0]?.Cestamp))
+                if (apiResult == null || string.IsNullOrEmpty(apiResult.Member?.FirstOrDefault()?.Cestamp))
                     return null;
 
                 ceStamp = apiResult.Member[0].Cestamp;
@@ -185,7 +185,7 @@ namespace GalteTix.Controllers.Space
             {
                 CadDesignIntegrationApiResult apiResult = GetXCadFileById(cadObjectType, existingTewzipId);
 
-                if (apiResult == null || string.IsNullOrEmpty(apiResult.Member?[0]?.Cestamp))
+                if (apiResult == null || string.IsNullOrEmpty(apiResult.Member?.FirstOrDefault()?.Cestamp))
                     return null;
 
                 ceStamp = apiResult.Member[0].Cestamp;

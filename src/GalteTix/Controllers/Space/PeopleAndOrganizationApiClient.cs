@@ -88,7 +88,7 @@ namespace GalteTix.Controllers.Space
 
             var currentUser = ExecuteRequest<User>(request, "Get user prefered security context");
 
-            if (currentUser == null)
+            if (currentUser?.Preferredcredentials?.Role == null || currentUser.Preferredcredentials.Organization == null || currentUser.Preferredcredentials.Collabspace == null)
             {
                 return null;
             }

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.IO;
+using System.Linq;
 using File = GalteTix.Models.Document.File;
 
 namespace GalteTix.Controllers.Space
@@ -165,7 +166,7 @@ namespace GalteTix.Controllers.Space
             }
 
             var documentModel = new Document();
-            var fileIdAlreadyPresent = GetDocumentById(documentPhId)?.Data?[0].RelatedData?.Files?[0]?.Id;
+            var fileIdAlreadyPresent = GetDocumentById(documentPhId)?.Data?.FirstOrDefault()?.RelatedData?.Files?.FirstOrDefault()?.Id;
             var data = new Data()
             {
                 Id = documentPhId,
@@ -230,7 +231,7 @@ namespace GalteTix.Controllers.Space
 
             var request = new RestRequest(GetApiUrl($"/resources/v1/modeler/documents/{{docId}}"), Method.PUT);
             request.AddUrlSegment("docId", docPhId);
-            var fileIdAlreadyPresent = GetDocumentById(docPhId)?.Data?[0].RelatedData?.Files?[0]?.Id;
+            var fileIdAlreadyPresent = GetDocumentById(docPhId)?.Data?.FirstOrDefault()?.RelatedData?.Files?.FirstOrDefault()?.Id;
 
             var documentModel = new Document();
             var data = new Data()
@@ -356,7 +357,7 @@ namespace GalteTix.Controllers.Space
             var jsonTicket = JObject.Parse(response.Content);
 
             // Success can be obtained by json value. If it is set to false, it means that there was an unknown error
-            var successValue = jsonTicket?["success"].ToObject<bool>();
+            var successValue = jsonTicket?["success"]?.ToObject<bool>();
             if (successValue == false)
             {
                 return null;

@@ -139,7 +139,7 @@ namespace GalteTix.Controllers.Space
             bodyData.urls = listObjectIdToReserve.Select(idToReserve => "model//" + idToReserve);
 
             RestRequest request = new RestRequest(GetApiUrl("/resources/v1/collabServices/reservation/op/reserve"), Method.POST);
-            request.AddQueryParameter("isMultiSel", listObjectIdToReserve.Count == 0 ? "0" : "1");
+            request.AddQueryParameter("isMultiSel", listObjectIdToReserve.Count == 1 ? "0" : "1");
             request.AddQueryParameter("select", "physicalid");
 
             // Send to request handle the body
@@ -213,7 +213,7 @@ namespace GalteTix.Controllers.Space
             bodyDataLifecycle.urls = listObjectIdToUnreserve.Select(idToUnreserve => "model//" + idToUnreserve);
 
             RestRequest requestLifecycle = new RestRequest(GetApiUrl("/resources/v1/collabServices/reservation/op/unreserve"), Method.POST);
-            requestLifecycle.AddQueryParameter("isMultiSel", listObjectIdToUnreserve.Count == 0 ? "0" : "1");
+            requestLifecycle.AddQueryParameter("isMultiSel", listObjectIdToUnreserve.Count == 1 ? "0" : "1");
             requestLifecycle.AddQueryParameter("select", "physicalid");
 
             // Send to request handle the body
