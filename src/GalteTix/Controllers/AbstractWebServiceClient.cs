@@ -405,18 +405,18 @@ namespace GalteTix.Controllers {
 
             var domainTable = (System.Collections.Hashtable)httpClient.CookieContainer.GetType().InvokeMember("m_domainTable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.GetField | System.Reflection.BindingFlags.Instance, null, httpClient.CookieContainer, new object[] { });
 
-            foreach (string pathList in domainTable.Keys)
+            foreach (string domainKey in domainTable.Keys)
             {
-                var domain = pathList;
+                var domain = domainKey;
 
                 if (domain[0] == '.')
                     domain = domain.Substring(1);
 
-                var addressList = (System.Collections.SortedList)domainTable[pathList].GetType().InvokeMember("m_list", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.GetField | System.Reflection.BindingFlags.Instance, null, domainTable[pathList], new object[] { });
+                var pathList = (System.Collections.SortedList)domainTable[domainKey].GetType().InvokeMember("m_list", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.GetField | System.Reflection.BindingFlags.Instance, null, domainTable[domainKey], new object[] { });
 
-                foreach (var pathListValue in addressList.Keys)
+                foreach (var path in pathList.Keys)
                 {
-                    var url = "https://" + domain + pathListValue;
+                    var url = "https://" + domain + path;
 
                     if (ret.ContainsKey(url))
                     {

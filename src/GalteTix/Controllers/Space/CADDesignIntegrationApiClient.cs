@@ -252,7 +252,7 @@ namespace GalteTix.Controllers.Space
 
             JObject resultObject = JObject.Parse(responseObject.Content);
             string ticketUrl = resultObject?["ticketURL"]?.ToString();
-            string ticketHolder = resultObject?["jobticket"]?.ToString();
+            string ticketParameterName = resultObject?["jobticket"]?.ToString();
             string ticket = resultObject?["ticket"]?.ToString();
             string fileName = resultObject?["filename"]?.ToString();
 
@@ -262,7 +262,7 @@ namespace GalteTix.Controllers.Space
                 return null;
 
             RestRequest downloadRequest = new RestRequest(ticketUrl, Method.GET);
-            downloadRequest.AddParameter(ticketHolder, ticket);
+            downloadRequest.AddParameter(ticketParameterName, ticket);
 
             return DownloadFile(downloadRequest, filePath, description: $"Download file ([{cadObjectType}] {Path.GetFileName(filePath)}) from FCS") ?
                 filePath : null;
@@ -297,10 +297,10 @@ namespace GalteTix.Controllers.Space
 
             JObject resultObject = JObject.Parse(responseTicket.Content);
             string ticketUrl = resultObject?["ticketURL"]?.ToString();
-            string ticketHolder = resultObject?["jobticket"]?.ToString();
+            string ticketParameterName = resultObject?["jobticket"]?.ToString();
             string ticket = resultObject?["tickets"]?[0]?.ToString();
 
-            if (string.IsNullOrEmpty(ticketUrl) || string.IsNullOrEmpty(ticketHolder) || string.IsNullOrEmpty(ticket))
+            if (string.IsNullOrEmpty(ticketUrl) || string.IsNullOrEmpty(ticketParameterName) || string.IsNullOrEmpty(ticket))
                 return null;
 
             // push file
@@ -311,7 +311,7 @@ namespace GalteTix.Controllers.Space
             };
 
             postRequest.AddHeader("Content-Type", "multipart/form-data");
-            postRequest.AddParameter(ticketHolder, ticket);
+            postRequest.AddParameter(ticketParameterName, ticket);
             postRequest.AddFile(Path.GetFileName(filePath), filePath, "application/octet-stream");
 
             IRestResponse postTicketResult = ExecuteRequestRaw(postRequest, $"Push a new file ([{cadObjectType}] {Path.GetFileName(filePath)}) in FCS", true, true);

@@ -194,31 +194,31 @@ namespace GalteTix.Controllers.Space
                 return null;
             }
 
-            JObject o = JObject.Parse(response.Content);
-            var ticketUrl = o?["data"]?["dataelements"]?["ticketURL"]?.ToString();
+            JObject ticketJson = JObject.Parse(response.Content);
+            var ticketUrl = ticketJson?["data"]?["dataelements"]?["ticketURL"]?.ToString();
             var ticketParameterName = "__fcs__jobTicket";
-            var ticket = o?["data"]?["dataelements"]?["ticket"]?.ToString();
+            var ticket = ticketJson?["data"]?["dataelements"]?["ticket"]?.ToString();
 
             if (String.IsNullOrEmpty(ticketUrl) || String.IsNullOrEmpty(ticketParameterName) || String.IsNullOrEmpty(ticket))
             {
                 return null;
             }
 
-            var r = new RestRequest(ticketUrl, Method.POST)
+            var fcsRequest = new RestRequest(ticketUrl, Method.POST)
             {
                 Timeout = int.MaxValue,
                 ReadWriteTimeout = int.MaxValue
             };
-            r.AddHeader("Content-Type", "multipart/form-data");
-            r.AddParameter(ticketParameterName,ticket);
-            r.AddFile(Path.GetFileName(filePath),filePath, "application/octet-stream");
-            var response2 = ExecuteRequestRaw(r, $"Push a new derived output file ( {Path.GetFileName(filePath)} ) in FCS", true, true);
-            if (!response2.IsSuccessful)
+            fcsRequest.AddHeader("Content-Type", "multipart/form-data");
+            fcsRequest.AddParameter(ticketParameterName,ticket);
+            fcsRequest.AddFile(Path.GetFileName(filePath),filePath, "application/octet-stream");
+            var fcsResponse = ExecuteRequestRaw(fcsRequest, $"Push a new derived output file ( {Path.GetFileName(filePath)} ) in FCS", true, true);
+            if (!fcsResponse.IsSuccessful)
             {
                 return null;
             }
 
-            return response2.Content;
+            return fcsResponse.Content;
         }
     }
 }

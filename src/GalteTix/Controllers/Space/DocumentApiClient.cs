@@ -371,10 +371,10 @@ namespace GalteTix.Controllers.Space
             }
 
             var fcsServerUrl = dataElements?["ticketURL"]?.ToString();
-            var paramNames = dataElements?["ticketparamname"]?.ToString();
+            var ticketParameterName = dataElements?["ticketparamname"]?.ToString();
             var fcsTicket = dataElements?["ticket"]?.ToString();
 
-            if (string.IsNullOrEmpty(fcsServerUrl) || string.IsNullOrEmpty(paramNames) || string.IsNullOrEmpty(fcsTicket))
+            if (string.IsNullOrEmpty(fcsServerUrl) || string.IsNullOrEmpty(ticketParameterName) || string.IsNullOrEmpty(fcsTicket))
             {
                 return null;
             }
@@ -384,7 +384,7 @@ namespace GalteTix.Controllers.Space
             requestFcs.ReadWriteTimeout = int.MaxValue;
 
             requestFcs.AddHeader("Content-Type", "multipart/form-data");
-            requestFcs.AddParameter(paramNames, fcsTicket);
+            requestFcs.AddParameter(ticketParameterName, fcsTicket);
             AddSecurityContext(requestFcs);
             requestFcs.AddFile(Path.GetFileName(filePath), filePath, "application/octet-stream");
             var responseFcs = HttpApiClient.Execute(requestFcs);

@@ -248,7 +248,7 @@ namespace GalteTix.Controllers.Space
         public LifeCycleResult Unreserve(List<string> listObjectIdToUnreserve)
         {
             dynamic bodyDataLifecycle = new ExpandoObject();
-            bodyDataLifecycle.data = listObjectIdToUnreserve.Select(idToReserve => new { physicalId = idToReserve });
+            bodyDataLifecycle.data = listObjectIdToUnreserve.Select(idToUnreserve => new { physicalId = idToUnreserve });
 
             RestRequest requestLifecycle = new RestRequest(GetApiUrl("/resources/v1/modeler/dslc/reservation/unreserve"), Method.POST);
 
@@ -323,10 +323,10 @@ namespace GalteTix.Controllers.Space
                 }
             });
 
-            RestRequest deleteRequest = new RestRequest(GetApiUrl("/resources/lifecycle/revise/major"), Method.POST);
-            deleteRequest.AddJsonBody(bodyData);
+            RestRequest request = new RestRequest(GetApiUrl("/resources/lifecycle/revise/major"), Method.POST);
+            request.AddJsonBody(bodyData);
 
-            LifeCycleResultPrivate result = ExecuteRequest<LifeCycleResultPrivate>(deleteRequest, "Create major revision (private API)");
+            LifeCycleResultPrivate result = ExecuteRequest<LifeCycleResultPrivate>(request, "Create major revision (private API)");
 
             return result;
         }
@@ -391,10 +391,10 @@ namespace GalteTix.Controllers.Space
                 };
             });
 
-            RestRequest deleteRequest = new RestRequest(GetApiUrl("/resources/lifecycle/newbranch/execute_newbranch"), Method.POST);
-            deleteRequest.AddJsonBody(bodyData);
+            RestRequest request = new RestRequest(GetApiUrl("/resources/lifecycle/newbranch/execute_newbranch"), Method.POST);
+            request.AddJsonBody(bodyData);
 
-            LifeCycleResultPrivate result = ExecuteRequest<LifeCycleResultPrivate>(deleteRequest, "Create new branch (private API)");
+            LifeCycleResultPrivate result = ExecuteRequest<LifeCycleResultPrivate>(request, "Create new branch (private API)");
 
             return result;
         }
@@ -434,7 +434,7 @@ namespace GalteTix.Controllers.Space
         public LifeCycleResult CreateNewRevision(List<string> listObjectIdToCreateNewRevision)
         {
             dynamic bodyData = new ExpandoObject();
-            bodyData.data = listObjectIdToCreateNewRevision.Select(idToReserve => new { physicalId = idToReserve });
+            bodyData.data = listObjectIdToCreateNewRevision.Select(idToRevise => new { physicalId = idToRevise });
 
             RestRequest request = new RestRequest(GetApiUrl("/resources/v1/modeler/dslc/version/create"), Method.POST);
 
