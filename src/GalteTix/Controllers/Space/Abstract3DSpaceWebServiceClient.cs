@@ -5,10 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 
-#region
-
-#endregion
-
 namespace GalteTix.Controllers.Space
 {
     /// <summary>

@@ -103,7 +103,7 @@ namespace GalteTix.Controllers.Space
                 {
                     using (var fileStream = File.OpenRead(filePath))
                     {
-                        md5 = string.Concat((BitConverter.ToString(md5Instance.ComputeHash(fileStream))).Replace("-", "").ToLowerInvariant());
+                        md5 = BitConverter.ToString(md5Instance.ComputeHash(fileStream)).Replace("-", "").ToLowerInvariant();
                     }
                 }
             }
@@ -328,8 +328,8 @@ namespace GalteTix.Controllers.Space
             request
                 .AddQueryParameter("$searchStr", textSearch)
                 .AddQueryParameter("$mask", "dsmvxcad:xCADRepMask.Details")
-                .AddQueryParameter("$top", top.ToString() ?? "")
-                .AddQueryParameter("$skip", skip.ToString() ?? "");
+                .AddQueryParameter("$top", top.ToString())
+                .AddQueryParameter("$skip", skip.ToString());
 
             return ExecuteRequest<CadDesignIntegrationApiResult>(request, description: "Search Representation");
         }

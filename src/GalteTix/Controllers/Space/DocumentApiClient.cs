@@ -26,8 +26,7 @@ namespace GalteTix.Controllers.Space
             }
 
             var request = new RestRequest(GetApiUrl($"/resources/v1/modeler/documents/{docId}"));
-            var result = ExecuteRequest<Document>(request, $"Get a document by its ID", true);
-            return result;
+            return ExecuteRequest<Document>(request, $"Get a document by its ID", true);
         }
 
         public Document GetDocumentByParentId(string parentId)
@@ -41,8 +40,7 @@ namespace GalteTix.Controllers.Space
             request.AddUrlSegment("parentId", parentId);
             request.AddQueryParameter("parentDirection", "from");
             request.AddQueryParameter("parentRelName", "SpecificationDocument");
-            var result = ExecuteRequest<Document>(request, $"Get a document by it's parent ID", true);
-            return result;
+            return ExecuteRequest<Document>(request, $"Get a document by it's parent ID", true);
         }
 
         /// <summary>
@@ -62,8 +60,7 @@ namespace GalteTix.Controllers.Space
             };
             var request = new RestRequest(GetApiUrl($"/resources/v1/modeler/dslc/version/create"), Method.POST);
             request.AddJsonBody(jsonBody);
-            var result = ExecuteRequest<LifeCycleResult>(request, $"create new document revision from lifecycle", true);
-            return result;
+            return ExecuteRequest<LifeCycleResult>(request, $"create new document revision from lifecycle", true);
         }
 
         /// <summary>
@@ -82,18 +79,15 @@ namespace GalteTix.Controllers.Space
 
             if (string.IsNullOrEmpty(documentPhId))
             {
-                var result = StoreNewAssociatedDocument(parentId, filePath);
-                return result;
+                return StoreNewAssociatedDocument(parentId, filePath);
             }
             else if(!string.IsNullOrEmpty(documentPhId) && !createANewRevision)
             {
-                var result = StoreCreateNewVersionAssociatedDocument(parentId, filePath, documentPhId);
-                return result;
+                return StoreCreateNewVersionAssociatedDocument(parentId, filePath, documentPhId);
             }
             else if (!string.IsNullOrEmpty(documentPhId) && createANewRevision)
             {
-                var result = StoreCreateNewRevisionAssociatedDocument(parentId, filePath, documentPhId);
-                return result;
+                return StoreCreateNewRevisionAssociatedDocument(parentId, filePath, documentPhId);
             }
 
             return null;
@@ -145,8 +139,7 @@ namespace GalteTix.Controllers.Space
 
             var request = new RestRequest(GetApiUrl($"/resources/v1/modeler/documents"), Method.POST);
             request.AddJsonBody(documentModel);
-            var result = ExecuteRequest<Document>(request, $"Create a document", true);
-            return result;
+            return ExecuteRequest<Document>(request, $"Create a document", true);
         }
 
         /// <summary>
@@ -201,8 +194,7 @@ namespace GalteTix.Controllers.Space
             var request = new RestRequest(GetApiUrl($"/resources/v1/modeler/documents/{{docId}}"), Method.PUT);
             request.AddUrlSegment("docId", documentPhId);
             request.AddJsonBody(documentModel);
-            var result = ExecuteRequest<Document>(request, $"Update a document (new version)", true);
-            return result;
+            return ExecuteRequest<Document>(request, $"Update a document (new version)", true);
         }
 
         /// <summary>

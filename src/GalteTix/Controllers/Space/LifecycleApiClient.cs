@@ -95,9 +95,7 @@ namespace GalteTix.Controllers.Space
 
             graphRequest.AddJsonBody(requestBody);
 
-            LifeCycleResultPrivate result = ExecuteRequest<LifeCycleResultPrivate>(graphRequest, "Get version graph info");
-
-            return result;
+            return ExecuteRequest<LifeCycleResultPrivate>(graphRequest, "Get version graph info");
         }
 
         public LifeCycleResultPrivate GetVersionGraph(List<string> listOfPhId, HashSet<GraphRequestAttribut> attributesToGet)
@@ -326,9 +324,7 @@ namespace GalteTix.Controllers.Space
             RestRequest request = new RestRequest(GetApiUrl("/resources/lifecycle/revise/major"), Method.POST);
             request.AddJsonBody(bodyData);
 
-            LifeCycleResultPrivate result = ExecuteRequest<LifeCycleResultPrivate>(request, "Create major revision (private API)");
-
-            return result;
+            return ExecuteRequest<LifeCycleResultPrivate>(request, "Create major revision (private API)");
         }
 
         /// <summary>
@@ -394,9 +390,7 @@ namespace GalteTix.Controllers.Space
             RestRequest request = new RestRequest(GetApiUrl("/resources/lifecycle/newbranch/execute_newbranch"), Method.POST);
             request.AddJsonBody(bodyData);
 
-            LifeCycleResultPrivate result = ExecuteRequest<LifeCycleResultPrivate>(request, "Create new branch (private API)");
-
-            return result;
+            return ExecuteRequest<LifeCycleResultPrivate>(request, "Create new branch (private API)");
         }
 
         /// <summary>
@@ -441,9 +435,7 @@ namespace GalteTix.Controllers.Space
             // Send to request handle the body
             request.AddJsonBody(bodyData);
 
-            LifeCycleResult result = ExecuteRequest<LifeCycleResult>(request, "Create new revision");
-
-            return result;
+            return ExecuteRequest<LifeCycleResult>(request, "Create new revision");
         }
 
         /// <summary>
@@ -461,9 +453,7 @@ namespace GalteTix.Controllers.Space
             // Send to request handle the body
             request.AddJsonBody(bodyData);
 
-            LifeCycleResult result = ExecuteRequest<LifeCycleResult>(request, "Get next maturity states");
-
-            return result;
+            return ExecuteRequest<LifeCycleResult>(request, "Get next maturity states");
         }
 
         /// <summary>
@@ -485,9 +475,7 @@ namespace GalteTix.Controllers.Space
             // Send to request handle the body
             request.AddJsonBody(bodyData);
 
-            LifeCycleResult result = ExecuteRequest<LifeCycleResult>(request, "Change maturity states");
-
-            return result;
+            return ExecuteRequest<LifeCycleResult>(request, "Change maturity states");
         }
 
         /// <summary>
@@ -511,9 +499,7 @@ namespace GalteTix.Controllers.Space
             // Send to request handle the body
             request.AddJsonBody(bodyData);
 
-            LifeCycleResultPrivate result = ExecuteRequest<LifeCycleResultPrivate>(request, "Change maturity states (private API)");
-
-            return result;
+            return ExecuteRequest<LifeCycleResultPrivate>(request, "Change maturity states (private API)");
         }
     }
 }
